@@ -287,12 +287,12 @@ namespace Jallalia.ScreenHelper
             });
         }
 
-        public void CompleteSend(string requestId, bool success, bool uncertain)
+        public void CompleteSend(string requestId, bool succeeded, bool uncertain = false)
         {
             RequireText(requestId, "requestId");
             // The outcome is one of three: success, plain failure, or failure with uncertain
             // delivery.
-            if (success && uncertain) throw new ArgumentException("성공한 전송은 결과 불명확 상태로 처리할 수 없습니다.", "uncertain");
+            if (succeeded && uncertain) throw new ArgumentException("성공한 전송은 결과 불명확 상태로 처리할 수 없습니다.", "uncertain");
             Mutate(state =>
             {
                 // Only items still Sending under this request change; a repeated or unknown
@@ -304,9 +304,9 @@ namespace Jallalia.ScreenHelper
                     // Success gives Sent and unselected. Uncertain failure gives Unknown and
                     // selected. Plain failure gives Pending and selected, ready to send again
                     // under a new request ID.
-                    item.State = success ? "Sent" : uncertain ? "Unknown" : "Pending";
-                    item.Selected = !success;
-                    item.Note = success ? "전송이 완료됐습니다." :
+                    item.State = succeeded ? "Sent" : uncertain ? "Unknown" : "Pending";
+                    item.Selected = !succeeded;
+                    item.Note = succeeded ? "전송이 완료됐습니다." :
                         uncertain ? "전송 결과를 확인하지 못했습니다. 도착 여부를 확인하세요. 자동으로 다시 보내지 않습니다." :
                         "전송에 실패했습니다. 항목과 메시지를 보관했습니다. 확인 후 다시 시도할 수 있습니다.";
                 }
