@@ -41,7 +41,7 @@ namespace Jallalia.ScreenHelper
                 return RunConsole(args, directory);
             WindowsUpdateOptions update = new WindowsUpdateOptions { Title = Title,
                 InstallDirectory = directory, ExecutableName = "ScreenHelper.exe",
-                ManifestUrl = Manifest, CurrentVersion = new Version(Assembly
+                ManifestUrl = Environment.GetEnvironmentVariable("SCREENHELPER_UPDATE_MANIFEST") ?? Manifest, CurrentVersion = new Version(Assembly
                     .GetExecutingAssembly().GetName().Version.ToString(3)) };
             try
             {
