@@ -17,7 +17,9 @@ internal sealed class KeyWindow : NativeWindow, IDisposable
  readonly Action<int> onKey;
  bool pasteRegistered;
  CaptureCapsKey caps;
- public KeyWindow(Action<int> onKey){ this.onKey=onKey; CreateHandle(new CreateParams{Caption="Jallalia.ScreenHelper.QuickKeys", Parent=new IntPtr(-3)}); }
+ public KeyWindow(Action<int> onKey){ this.onKey=onKey; CreateHandle(new CreateParams{Caption="Jallalia.ScreenHelper.QuickKeys",
+  // HWND_MESSAGE exists only on Windows; elsewhere (Mono) a hidden top-level window stands in.
+  Parent=Environment.OSVersion.Platform==PlatformID.Win32NT ? new IntPtr(-3) : IntPtr.Zero}); }
 
  internal bool Register()
  {
