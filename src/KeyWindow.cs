@@ -63,7 +63,8 @@ internal sealed class KeyWindow : NativeWindow, IDisposable
   if (caps!=null) caps.Dispose();
   if (pasteRegistered) UnregisterHotKey(Handle, 200);
   for (int i=0;i<registered.Length;i++) if (registered[i]) UnregisterHotKey(Handle, 100+digits[i]);
-  // Unregistering needs Handle, so the window is destroyed last.
-  DestroyHandle();
+  // Unregistering needs Handle, so the window is destroyed last. Mono's DestroyHandle fails for a
+  // window that belongs to no control, so there the handle is only released.
+  if (Environment.OSVersion.Platform==PlatformID.Win32NT) DestroyHandle(); else ReleaseHandle();
  }
 }
