@@ -10,9 +10,11 @@ dotnet build -v q -nologo "$root/stubs/NAudio.Wasapi" >/dev/null
 cp "$root/stubs/build/NAudio.Wasapi/NAudio.Wasapi.dll" "$out/"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:57
-  Xvfb :57 -screen 0 1280x800x24 >/dev/null 2>&1 &
-  sleep 1
-  trayer --edge top --align right --widthtype request --height 24 >/dev/null 2>&1 &
+  if [ ! -e /tmp/.X11-unix/X57 ]; then
+    Xvfb :57 -screen 0 1280x800x24 >/dev/null 2>&1 &
+    sleep 1
+    trayer --edge top --align right --widthtype request --height 24 >/dev/null 2>&1 &
+  fi
 fi
 export LD_LIBRARY_PATH=$root/stubs/build PATH=$root/stubs/bin:$PATH ComSpec=$root/stubs/bin/cmd MONO_IOMAP=all
 # Mono has no COM for the Start-menu shortcut: its file is made here, so startup skips it.
