@@ -82,9 +82,9 @@ namespace Jallalia.Windows
                 UpdateManifest manifest = ReadManifest(await http.GetStringAsync(address));
                 if (manifest.Version <= options.CurrentVersion) { status("최신 버전 " + options.CurrentVersion.ToString(3) + " 사용 중", 100); return; }
                 string version = manifest.Version.ToString(3);
-                status("새 버전 " + version + " 다운로드 중", 0);
+                status("새 버전 " + version + " 다운로드 시작", 0);
                 byte[] data = await DownloadAsync(new Uri(address, manifest.Url), manifest.Size, delegate(int percent)
-                { status("새 버전 " + version + " 다운로드 중", percent); });
+                { status("새 버전 " + version + " 받는 중", percent); });
                 Verify(manifest, data);
                 Directory.CreateDirectory(options.InstallDirectory);
                 File.WriteAllBytes(StagedPath(options), data);
@@ -95,7 +95,8 @@ namespace Jallalia.Windows
             }
             catch (Exception error)
             {
-                if (!disposed) status((manual ? "업데이트 실패 · " : "업데이트 확인 실패 · ") + error.Message, null);
+                // A check nobody asked for fails quietly, without the word that raises a balloon.
+                if (!disposed) status((manual ? "업데이트 실패 · " : "업데이트를 확인하지 못했습니다 · ") + error.Message, null);
             }
             finally { checking = false; }
         }
