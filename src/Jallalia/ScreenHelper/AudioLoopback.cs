@@ -19,7 +19,9 @@ namespace Jallalia.ScreenHelper
         public AudioLoopback()
         {
             capture = new WasapiLoopbackCapture();
-            buffer = new BufferedWaveProvider(capture.WaveFormat) { BufferDuration = TimeSpan.FromSeconds(5), DiscardOnBufferOverflow = true, ReadFully = false };
+            // The mix format is usually WAVE_FORMAT_EXTENSIBLE, which the converters take only in its plain form.
+            WaveFormat format = capture.WaveFormat is WaveFormatExtensible extensible ? extensible.ToStandardWaveFormat() : capture.WaveFormat;
+            buffer = new BufferedWaveProvider(format) { BufferDuration = TimeSpan.FromSeconds(5), DiscardOnBufferOverflow = true, ReadFully = false };
             ISampleProvider samples = buffer.ToSampleProvider();
             if (samples.WaveFormat.Channels == 1) samples = new MonoToStereoSampleProvider(samples);
             else if (samples.WaveFormat.Channels > 2) samples = new MultiplexingSampleProvider(new[] { samples }, 2);
