@@ -4,10 +4,7 @@
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 out=$root/src/bin/Debug/net48
-mkdir -p "$root/stubs/build"
-gcc -shared -fPIC -O2 -o "$root/stubs/build/libwinapi.so" "$root/stubs/winapi.c"
-dotnet build -v q -nologo "$root/stubs/NAudio.Wasapi" >/dev/null
-cp "$root/stubs/build/NAudio.Wasapi/NAudio.Wasapi.dll" "$out/"
+"$root/stubs/build.sh" "$out"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:57
   if [ ! -e /tmp/.X11-unix/X57 ]; then

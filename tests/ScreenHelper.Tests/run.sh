@@ -4,11 +4,9 @@
 set -e
 root=$(cd "$(dirname "$0")/../.." && pwd)
 out=$root/tests/ScreenHelper.Tests/bin/Debug/net48
-mkdir -p "$root/stubs/build"
-gcc -shared -fPIC -O2 -o "$root/stubs/build/libwinapi.so" "$root/stubs/winapi.c"
-dotnet build -v q -nologo "$root/stubs/NAudio.Wasapi"
 dotnet build -v q -nologo "$root/tests/ScreenHelper.Tests"
-cp "$root/stubs/build/NAudio.Wasapi/NAudio.Wasapi.dll" "$root/src/bin/Debug/net48/ScreenHelper.exe.config" "$out/"
+"$root/stubs/build.sh" "$out"
+cp "$root/src/bin/Debug/net48/ScreenHelper.exe.config" "$out/"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:58
   Xvfb :58 -screen 0 1280x800x24 >/dev/null 2>&1 &

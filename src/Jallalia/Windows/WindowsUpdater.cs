@@ -87,8 +87,8 @@ namespace Jallalia.Windows
                 { status("새 버전 " + version + " 받는 중", percent); });
                 Verify(manifest, data);
                 Directory.CreateDirectory(options.InstallDirectory);
-                File.WriteAllBytes(StagedPath(options), data);
                 staged = StagedPath(options);
+                File.WriteAllBytes(staged, data);
                 stagedVersion = manifest.Version;
                 status("새 버전 " + version + " 다운로드 완료 · 작업이 끝나면 적용합니다.", 100);
                 ApplyPending();
