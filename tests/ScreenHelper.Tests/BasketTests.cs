@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -80,6 +81,37 @@ namespace Jallalia.ScreenHelper.Tests
             Assert.Single(new CaptureBasket(dir).Items);
             File.WriteAllText(Path.Combine(dir, "basket.json"), "{");
             Assert.Throws<InvalidDataException>(() => new CaptureBasket(dir));
+        }
+
+        [Fact]
+        public void SendWaitsForATurnLongerThanTwoMinutes()
+        {
+            string dir = Temp.Folder();
+            string image = Path.Combine(dir, "a.png");
+            File.WriteAllText(image, "png");
+            // The assistant's app-server, answering each request by its id and finishing the turn
+            // after 125 s.
+            string server = Path.Combine(dir, "codex.exe");
+            File.WriteAllText(server, @"#!/bin/sh
+while read -r line; do
+  id=$(printf '%s\n' ""$line"" | sed -n 's/^{""id"":\([0-9]*\),.*/\1/p')
+  case ""$line"" in
+    *'""turn/start""'*) printf '{""id"":%s,""result"":{""turn"":{""id"":""turn-1""}}}\n' $id; sleep 125
+      echo '{""method"":""turn/completed"",""params"":{""turn"":{""id"":""turn-1""}}}' ;;
+    *'""thread/turns/list""'*) printf '{""id"":%s,""result"":{""data"":[]}}\n' $id ;;
+    '{""id""'*) printf '{""id"":%s,""result"":{}}\n' $id ;;
+  esac
+done
+");
+            Process.Start("chmod", "+x \"" + server + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+            try
+            {
+                var destination = new CodexDestination { Id = "t1", Title = "t" };
+                Assert.Equal("turn-1", new CodexTransport(false).SendAsync(destination, "r1", "", new[] { image }).Result);
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
     }
 }

@@ -99,8 +99,8 @@ namespace Jallalia.ScreenHelper
                 var turn = Map(Map(response)["turn"]);
                 var turnId = Value(turn, "id");
                 if (string.IsNullOrWhiteSpace(turnId)) throw new CodexSendException("Codex의 접수 확인이 불완전합니다. 도착 여부를 확인하세요.", true);
-                // Blocks until the server reports turn/completed for this turn id, or until 120
-                // seconds pass, so the returned id refers to a finished turn.
+                // Blocks until the server reports turn/completed for this turn id, however long the
+                // turn runs, so the returned id refers to a finished turn.
                 await rpc.WaitForTurnAsync(turnId).ConfigureAwait(false);
                 return turnId;
             }
@@ -201,21 +201,17 @@ namespace Jallalia.ScreenHelper
             }
             internal async Task WaitForTurnAsync(string turnId)
             {
-                // Fixed 120-second limit, shared by all lines read while waiting.
-                var deadline = DateTime.UtcNow.AddSeconds(120);
-                while (DateTime.UtcNow < deadline)
+                // No time limit: the turn runs in this server process, which Dispose ends, so the
+                // wait lasts until the turn completes or the server closes its output.
+                while (true)
                 {
-                    var readTask = process.StandardOutput.ReadLineAsync();
-                    var completed = await Task.WhenAny(readTask, Task.Delay(Math.Max(1, (int)(deadline - DateTime.UtcNow).TotalMilliseconds))).ConfigureAwait(false);
-                    if (!ReferenceEquals(completed, readTask)) throw new CodexSendException("Codex 접수 뒤 응답 확인 시간이 초과됐습니다. 대화에서 도착 여부를 확인하세요. 자동으로 다시 보내지 않습니다.", true);
-                    var line = await readTask.ConfigureAwait(false);
+                    var line = await process.StandardOutput.ReadLineAsync().ConfigureAwait(false);
                     if (line == null) throw new CodexSendException("Codex 접수 뒤 연결이 종료됐습니다. 도착 여부를 확인하세요.", true);
                     var data = json.Deserialize<Dictionary<string, object>>(line);
                     // Completions for other turn ids are ignored and reading continues.
                     if (Value(data, "method") == "turn/completed") { var p = Map(data["params"]); var turn = Map(p["turn"]); if (Value(turn, "id") == turnId) return; }
                     await RejectUnsupportedRequest(data).ConfigureAwait(false);
                 }
-                throw new CodexSendException("Codex 응답을 확인하지 못했습니다. 도착 여부를 확인하세요.", true);
             }
             private static string FindCli()
             {
