@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -92,8 +91,7 @@ namespace Jallalia.ScreenHelper.Tests
             // The assistant's app-server, answering each request by its id and finishing the turn
             // after 125 s.
             string server = Path.Combine(dir, "codex.exe");
-            File.WriteAllText(server, @"#!/bin/sh
-while read -r line; do
+            UpdaterTests.Script(server, "codex", @"while read -r line; do
   id=$(printf '%s\n' ""$line"" | sed -n 's/^{""id"":\([0-9]*\),.*/\1/p')
   case ""$line"" in
     *'""turn/start""'*) printf '{""id"":%s,""result"":{""turn"":{""id"":""turn-1""}}}\n' $id; sleep 125
@@ -101,9 +99,7 @@ while read -r line; do
     *'""thread/turns/list""'*) printf '{""id"":%s,""result"":{""data"":[]}}\n' $id ;;
     '{""id""'*) printf '{""id"":%s,""result"":{}}\n' $id ;;
   esac
-done
-");
-            Process.Start("chmod", "+x \"" + server + "\"").WaitForExit();
+done");
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
             try

@@ -100,9 +100,9 @@ namespace Jallalia.ScreenHelper.Tests
         }
 
         /// <summary>
-        /// A stand-in build: a shell script that records its arguments beside itself and runs body.
+        /// A stand-in program: a shell script that records its arguments beside itself and runs body.
         /// </summary>
-        static void Script(string path, string name, string body = "")
+        internal static void Script(string path, string name, string body = "")
         {
             File.WriteAllText(path, "#!/bin/sh\n# " + name + "\necho \"" + name + " $*\" >> \"$(dirname \"$0\")/ran.log\"\n" + body + "\n");
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
