@@ -6,7 +6,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Reflection;
-using System.Windows.Forms;
 
 internal sealed class ShotBackend
 {

@@ -9,20 +9,14 @@
  * ends.
  */
 using System;
-using System.ComponentModel;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Globalization;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 using System.Windows.Forms;
 
 namespace Jallalia.ScreenHelper

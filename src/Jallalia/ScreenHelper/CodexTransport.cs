@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Linq;
-using System.Management;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 namespace Jallalia.ScreenHelper

@@ -9,7 +9,6 @@
  * elapsed time shown in the title and status.
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;

@@ -3,11 +3,6 @@
  * carries an Uncertain flag set by the thrower and false by default.
  */
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Jallalia.ScreenHelper
 {
