@@ -30,13 +30,13 @@ namespace Jallalia.ScreenHelper
         public static Settings Load(string dir)
         {
             Settings result = null;
-            string path = System.IO.Path.Combine(dir, "settings.json");
+            string path = Path.Combine(dir, "settings.json");
             try
             {
-                if (System.IO.File.Exists(path))
-                    result = new JavaScriptSerializer().Deserialize<Settings>(System.IO.File.ReadAllText(path));
+                if (File.Exists(path))
+                    result = new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(path));
             }
-            catch (System.IO.IOException) { }
+            catch (IOException) { }
             catch (ArgumentException) { }
             catch (InvalidOperationException) { }
             if (result == null) result = new Settings();
@@ -46,10 +46,10 @@ namespace Jallalia.ScreenHelper
             if (string.IsNullOrWhiteSpace(result.Folder))
             {
                 string videos = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-                string folder = System.IO.Path.Combine(videos, "화면도우미");
+                string folder = Path.Combine(videos, Program.PreviousTitle);
                 // If the folder named like Program.PreviousTitle already exists under My Videos,
                 // it is kept. Otherwise the one named like Program.Title is used.
-                result.Folder = System.IO.Directory.Exists(folder) ? folder : System.IO.Path.Combine(videos, "단축키도우미");
+                result.Folder = Directory.Exists(folder) ? folder : Path.Combine(videos, Program.Title);
             }
             // Any other rate, such as 60 or a missing 0, falls back to 30.
             if (result.Fps != 15 && result.Fps != 30) result.Fps = 30;
@@ -66,21 +66,21 @@ namespace Jallalia.ScreenHelper
 
         public void Save(string dir)
         {
-            System.IO.Directory.CreateDirectory(dir);
-            string path = System.IO.Path.Combine(dir, "settings.json"), temp = path + ".new";
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "settings.json"), temp = path + ".new";
             // Area is written as a plain object of four numbers rather than as the Rectangle
             // itself.
-            var plan = new { Area = new { Area.X, Area.Y, Area.Width, Area.Height }, Folder, Fps, Cursor, Presets };
+            var stored = new { Area = new { Area.X, Area.Y, Area.Width, Area.Height }, Folder, Fps, Cursor, Presets };
             try
             {
-                System.IO.File.WriteAllText(temp, new JavaScriptSerializer().Serialize(plan), Encoding.UTF8);
+                File.WriteAllText(temp, new JavaScriptSerializer().Serialize(stored), Encoding.UTF8);
                 // The temp file either replaces the existing file or is renamed into place. If
                 // either step fails, the finally removes the temp file, and the exception still
                 // reaches the caller.
-                if (System.IO.File.Exists(path)) System.IO.File.Replace(temp, path, null);
-                else System.IO.File.Move(temp, path);
+                if (File.Exists(path)) File.Replace(temp, path, null);
+                else File.Move(temp, path);
             }
-            finally { if (System.IO.File.Exists(temp)) System.IO.File.Delete(temp); }
+            finally { if (File.Exists(temp)) File.Delete(temp); }
         }
     }
 }
