@@ -152,7 +152,7 @@ namespace Jallalia.ScreenHelper
                 {
                     // Any failure during the handshake disposes the half-started process before
                     // rethrowing.
-                    await rpc.CallAsync("initialize", new { clientInfo = new { name = "jallalia_screenhelper", title = "단축키도우미", version = "1.3.0" }, capabilities = new { experimentalApi = true } }).ConfigureAwait(false);
+                    await rpc.CallAsync("initialize", new { clientInfo = new { name = "jallalia_screenhelper", title = Program.Title, version = "1.3.0" }, capabilities = new { experimentalApi = true } }).ConfigureAwait(false);
                     // Sent as a notification, with no id, so no reply is awaited.
                     await rpc.input.WriteLineAsync(rpc.json.Serialize(new { method = "initialized", @params = new { } })).ConfigureAwait(false);
                     return rpc;

@@ -140,7 +140,7 @@ namespace Jallalia.ScreenHelper {
             // Settings must be loaded before the controls are built, because the FPS choice,
             // cursor flag, folder text and display selection all read it.
             settings = Settings.Load(directory);
-            Text = "단축키도우미"; Icon = Icon.ExtractAssociatedIcon(typeof(Program).Assembly.Location);
+            Text = Program.Title; Icon = Icon.ExtractAssociatedIcon(typeof(Program).Assembly.Location);
             Font = new Font("맑은 고딕", 9.5F);
             ForeColor = Ink; BackColor = Color.FromArgb(245, 248, 251); AutoScaleMode = AutoScaleMode.Dpi; FormBorderStyle = FormBorderStyle.Sizable; MaximizeBox = false;
             ClientSize = new Size(760, 620); MinimumSize = new Size(776, 659); StartPosition = FormStartPosition.CenterScreen;
@@ -537,7 +537,7 @@ namespace Jallalia.ScreenHelper {
             finally {
                 // The source is disposed and cleared so later StopRecording calls see no
                 // recording; the title returns to its plain form.
-                ticker.Stop(); elapsed.Reset(); cancellation.Dispose(); cancellation = null; Text = "단축키도우미";
+                ticker.Stop(); elapsed.Reset(); cancellation.Dispose(); cancellation = null; Text = Program.Title;
                 FinishCapture(restore);
             }
         }

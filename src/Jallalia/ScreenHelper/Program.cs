@@ -67,8 +67,8 @@ namespace Jallalia.ScreenHelper
                         // access errors inside it are swallowed, so they cannot stop startup.
                         CreateStartShortcut(update.InstalledPath,
                             Environment.GetFolderPath(Environment.SpecialFolder.Programs));
-                        using (QuickContext ready = new QuickContext(directory, update, false))
-                            Application.Run(ready);
+                        using (QuickContext context = new QuickContext(directory, update, false))
+                            Application.Run(context);
                     }
                     finally { guard.ReleaseMutex(); }
                 }

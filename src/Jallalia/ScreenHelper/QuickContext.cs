@@ -39,7 +39,7 @@ namespace Jallalia.ScreenHelper
         private readonly string directory, folder, readyPath;
         private readonly NotifyIcon tray;
         private readonly ContextMenuStrip menu;
-        private readonly System.Drawing.Icon icon;
+        private readonly Icon icon;
         /// <summary>
         /// Queue from Deliver on the UI thread to the single writer thread; a bitmap placed here
         /// belongs to the writer from then on.
@@ -162,7 +162,7 @@ namespace Jallalia.ScreenHelper
                 // Only messages containing one of three keywords also raise a balloon; other
                 // progress just updates the menu and tooltip.
                 if (message.Contains("다운로드") || message.Contains("서명") || message.Contains("실패"))
-                    tray.ShowBalloonTip(2000, "단축키도우미", message, ToolTipIcon.Info);
+                    tray.ShowBalloonTip(2000, Program.Title, message, ToolTipIcon.Info);
             }, delegate { ExitThread(); });
             menu.Opening += delegate { updater.Foreground(); };
             retry.Interval = 15000;
@@ -464,7 +464,7 @@ namespace Jallalia.ScreenHelper
                                     ui.Post(delegate
                                     {
                                         if (!stopping && generation == powerGeneration)
-                                            tray.ShowBalloonTip(2500, "단축키도우미", "화면 유지 설정 완료", ToolTipIcon.Info);
+                                            tray.ShowBalloonTip(2500, Program.Title, "화면 유지 설정 완료", ToolTipIcon.Info);
                                     }, null);
                                 if (key == 9)
                                 {
@@ -611,7 +611,7 @@ namespace Jallalia.ScreenHelper
 
         private void Warn(string message)
         {
-            tray.ShowBalloonTip(3500, "단축키도우미", message, ToolTipIcon.Warning);
+            tray.ShowBalloonTip(3500, Program.Title, message, ToolTipIcon.Warning);
         }
 
         /// <summary>
