@@ -79,7 +79,7 @@ internal static class CloseUserApps
     internal static void Protect(List<App> apps, int self)
     {
         // Keyed by process id; a duplicate id would make ToDictionary throw.
-        var by = apps.ToDictionary(a => a.Id);
+        var byId = apps.ToDictionary(a => a.Id);
         foreach (var app in apps)
         {
             // First pass marks each process by its own name, path or command line: infrastructure,
@@ -106,7 +106,7 @@ internal static class CloseUserApps
             {
                 // Stops at a missing parent, at infrastructure or at explorer, so protection never
                 // spreads upward into the shell or the system.
-                if (!by.TryGetValue(p.Parent, out parent) || Infrastructure(parent) ||
+                if (!byId.TryGetValue(p.Parent, out parent) || Infrastructure(parent) ||
                     string.Equals(parent.Name, "explorer.exe", StringComparison.OrdinalIgnoreCase)) break;
                 if (!new[] { "cmd.exe", "powershell.exe", "pwsh.exe", "conhost.exe",
                     "WindowsTerminal.exe", "wt.exe" }.Contains(parent.Name, StringComparer.OrdinalIgnoreCase) &&
@@ -128,7 +128,7 @@ internal static class CloseUserApps
             foreach (var app in apps)
             {
                 App parent;
-                if (!app.Protected && by.TryGetValue(app.Parent, out parent) && parent.Protected &&
+                if (!app.Protected && byId.TryGetValue(app.Parent, out parent) && parent.Protected &&
                     !Infrastructure(parent) && !string.Equals(parent.Name, "explorer.exe",
                     StringComparison.OrdinalIgnoreCase) && parent.Started <= app.Started)
                 {
@@ -308,10 +308,10 @@ internal static class CloseUserApps
                 });
                 // Force-ends games and, otherwise, only processes with no dialog waiting whose
                 // windows have all gone. An app showing a dialog stays needs-user.
-                var filesGame = Game(target) || (!windowed && live != null && live.Windows.Count == 0);
+                var forceEnd = Game(target) || (!windowed && live != null && live.Windows.Count == 0);
                 var status = "needs-user";
                 // Explorer and ApplicationFrameHost are never killed here, even when windowless.
-                if (!cancelled() && filesGame && live != null && !live.Protected && !Infrastructure(live) &&
+                if (!cancelled() && forceEnd && live != null && !live.Protected && !Infrastructure(live) &&
                     !string.Equals(target.Name, "explorer.exe", StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(target.Name, "ApplicationFrameHost.exe", StringComparison.OrdinalIgnoreCase))
                 {

@@ -32,10 +32,10 @@ internal static class PasteKey
     }
     internal static void ToggleCaps()
     {
-        Input[] two = { Key(0x14, false), Key(0x14, true) };
+        Input[] pair = { Key(0x14, false), Key(0x14, true) };
         // If the pair did not both go through, a lone release follows so the key does not stay
         // down.
-        if (SendInput(2, two, Marshal.SizeOf(typeof(Input))) != 2)
+        if (SendInput(2, pair, Marshal.SizeOf(typeof(Input))) != 2)
             SendInput(1, new[] { Key(0x14, true) }, Marshal.SizeOf(typeof(Input)));
     }
     internal struct KeyboardInput { internal ushort Key, Scan; internal uint Flags, Time; internal UIntPtr Extra; }
