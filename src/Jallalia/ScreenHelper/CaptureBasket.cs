@@ -336,10 +336,9 @@ namespace Jallalia.ScreenHelper
                 handler = Changed;
             }
             if (handler == null) return;
-            foreach (Delegate subscriber in handler.GetInvocationList())
+            foreach (EventHandler subscriber in handler.GetInvocationList())
             {
-                EventHandler typed = (EventHandler)subscriber;
-                try { typed(this, EventArgs.Empty); }
+                try { subscriber(this, EventArgs.Empty); }
                 catch (Exception)
                 {
                     // A UI observer failure must not roll back or hide a completed state change.

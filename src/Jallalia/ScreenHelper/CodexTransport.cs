@@ -84,7 +84,7 @@ namespace Jallalia.ScreenHelper
                 var input = new List<object> { new { type = "text", text = string.IsNullOrWhiteSpace(message) ? "스크린샷을 확인해 주세요." : message } };
                 // Relative paths are made absolute here, because the server resolves them in its
                 // own process.
-                input.AddRange(paths.Select(delegate(string path) { return (object)new { type = "localImage", path = Path.GetFullPath(path) }; }));
+                input.AddRange(paths.Select(delegate(string path) { return new { type = "localImage", path = Path.GetFullPath(path) }; }));
                 object response;
                 try
                 {

@@ -254,7 +254,7 @@ namespace Jallalia.ScreenHelper {
             // 800×600 area at (2000, 100) with a second screen at x 1920 and 1920 wide selects
             // monitor 2. The change handler is attached only further down, so this selection does
             // not re-center the area.
-            displays.SelectedIndex = System.Linq.Enumerable.First(System.Linq.Enumerable.Range(0, displays.Items.Count), delegate(int i) {
+            displays.SelectedIndex = Enumerable.Range(0, displays.Items.Count).First(delegate(int i) {
                 return ((DisplayChoice)displays.Items[i]).Screen.Bounds.Contains(settings.Area);
             });
             // SyncArea sets the size limits from the chosen screen; RefreshPresets(null) fills the
