@@ -212,7 +212,7 @@ internal static class CloseUserApps
             if (app.Started != 0)
             {
                 var actual = process.StartTime.ToUniversalTime().Ticks;
-                if (Math.Abs(actual - app.Started) < 10000) return !process.HasExited;
+                if (Math.Abs(actual - app.Started) < TimeSpan.TicksPerMillisecond) return !process.HasExited;
             }
             process.Dispose(); process = null; return false;
         }

@@ -227,7 +227,7 @@ namespace Jallalia.ScreenHelper {
                     {
                         graphics.Clear(Color.Black);
                         // Frame spacing in 100-nanosecond ticks: 30 fps gives 333,333.
-                        long interval = 10000000L / fps;
+                        long interval = TimeSpan.TicksPerSecond / fps;
                         Stopwatch clock = Stopwatch.StartNew();
                         long next = 0, last = 0;
                         bool first = true;
@@ -280,7 +280,7 @@ namespace Jallalia.ScreenHelper {
                             next = Math.Max(next + interval, now / interval * interval);
                             // Converts ticks to milliseconds. The wait returns early when stop is
                             // cancelled.
-                            long sleep = Math.Max(0L, (next - now) / 10000L);
+                            long sleep = Math.Max(0L, (next - now) / TimeSpan.TicksPerMillisecond);
                             if (sleep > 0) { stop.WaitHandle.WaitOne((int)sleep); }
                         } while (!stop.IsCancellationRequested);
                         // If the last frame is at least two intervals old, it is repeated so the
