@@ -32,7 +32,6 @@ namespace Jallalia.ScreenHelper
         /// Largest silence packet, 960 frames, which is 20 ms at 48,000 frames per second.
         /// </summary>
         const int PacketFrames = 960;
-        const long TicksPerSecond = 10 * 1000 * 1000L;
         /// <summary>
         /// A zero-filled buffer that every silence packet shares by reference; the packet's Frames
         /// field says how much of it counts.
@@ -169,9 +168,9 @@ namespace Jallalia.ScreenHelper
         {
             // Converts Stopwatch counts to 100 ns ticks, the unit that origin, duration and
             // ToFrames use.
-            return (long)(Stopwatch.GetTimestamp() * ((double)TicksPerSecond / Stopwatch.Frequency));
+            return (long)(Stopwatch.GetTimestamp() * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency));
         }
-        static long ToFrames(long ticks) { return ticks * 48000L / TicksPerSecond; }
+        static long ToFrames(long ticks) { return ticks * 48000L / TimeSpan.TicksPerSecond; }
         public void Dispose()
         {
             // Setting end before begin makes a worker still waiting in begin.Wait return at the
